@@ -4,6 +4,8 @@
  */
 namespace Cablink.Server;
 
+using System.Runtime.InteropServices;
+
 /// <summary>Où le serveur stocke sa configuration, ses comptes et son journal : un seul dossier commun, accessible
 /// seulement par celui qui le crée, SYSTEM et les administrateurs.</summary>
 public static class DataDirectory
@@ -15,6 +17,13 @@ public static class DataDirectory
         // An existing folder is returned unchanged, with whatever permissions it already has.
         if (Directory.Exists(path))
             return;
+        // Mono cannot apply a Windows access list: there the folder is created for its owner alone (0700).
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            if (mkdir(path, 0x1C0) != 0)
+                throw new IOException($"Impossible de créer le dossier {path} (errno {Marshal.GetLastWin32Error()}).");
+            return;
+        }
         var security = new System.Security.AccessControl.DirectorySecurity();
         // Blocks inheritance from the parent (true) and drops the inherited entries (false), so
         // only the rules added below apply.
@@ -35,4 +44,7 @@ public static class DataDirectory
         // folder exists with the parent's permissions.
         new DirectoryInfo(path).Create(security);
     }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int mkdir(string path, int mode);
 }
