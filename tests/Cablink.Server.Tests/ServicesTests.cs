@@ -28,7 +28,11 @@ public sealed class ServicesTests : IDisposable
         {
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             var target = new IPEndPoint(IPAddress.Loopback, _server.Runtime.Config.DiscoveryPort);
-            Task SendAsync(string request) => udp.SendAsync(Encoding.UTF8.GetBytes(request), Encoding.UTF8.GetByteCount(request), target);
+            async Task SendAsync(string request)
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(request);
+                await udp.SendAsync(bytes, bytes.Length, target);
+            }
             Task<UdpReceiveResult> answer = udp.ReceiveAsync();
 
             await SendAsync("CABLINK-DISCOVER/2");

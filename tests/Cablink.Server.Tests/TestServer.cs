@@ -89,16 +89,19 @@ public sealed class TestClient : IDisposable
 
     public Task SendAsync(string type, object? data) => _conn.SendAsync(type, data, Soon());
 
-    /// <summary>The next frame other than a presence list; fails when the server closes first.</summary>
-    public async Task<Envelope> NextAsync()
+    /// <summary>The next frame whose type passes <paramref name="wanted"/>; fails when the server closes first.</summary>
+    private async Task<Envelope> NextWhereAsync(Func<string, bool> wanted)
     {
         while (true)
         {
             Envelope env = await _conn.ReceiveAsync(Soon()) ?? throw new EndOfStreamException("Connexion fermée.");
-            if (env.Type != "users")
+            if (wanted(env.Type))
                 return env;
         }
     }
+
+    /// <summary>The next frame other than a presence list.</summary>
+    public Task<Envelope> NextAsync() => NextWhereAsync(type => type != "users");
 
     public async Task<Envelope> ExpectAsync(string type)
     {
@@ -108,15 +111,7 @@ public sealed class TestClient : IDisposable
     }
 
     /// <summary>The next presence list.</summary>
-    public async Task<UserListDto> UsersAsync()
-    {
-        while (true)
-        {
-            Envelope env = await _conn.ReceiveAsync(Soon()) ?? throw new EndOfStreamException("Connexion fermée.");
-            if (env.Type == "users")
-                return env.Read<UserListDto>();
-        }
-    }
+    public async Task<UserListDto> UsersAsync() => (await NextWhereAsync(type => type == "users")).Read<UserListDto>();
 
     /// <summary>True when the server ends the connection before sending anything but presence lists.</summary>
     public async Task<bool> IsClosedAsync()
