@@ -38,6 +38,7 @@ public sealed class ServicesTests : IDisposable
             await SendAsync("CABLINK-DISCOVER/2");
             Assert.NotSame(answer, await Task.WhenAny(answer, Task.Delay(1000)));
             await SendAsync(ProtocolInfo.DiscoveryRequest);
+            Assert.Same(answer, await Task.WhenAny(answer, Task.Delay(10000)));
             using var reply = JsonDocument.Parse((await answer).Buffer);
             Assert.Equal(_server.Runtime.Config.TcpPort, reply.RootElement.GetProperty("tcpPort").GetInt32());
             Assert.Equal(_server.Identity.Fingerprint, reply.RootElement.GetProperty("fingerprint").GetString());
