@@ -21,9 +21,9 @@ public sealed partial class ChatServer : BackgroundService
     private ILogger<ChatServer> log;
     private const int HistoryLimit = 5000;
 
-    private readonly ConcurrentDictionary<long, ClientSession> _sessions = new ConcurrentDictionary<long, ClientSession>();
-    private readonly Lock _state = new Lock();
-    private readonly LoginThrottle _throttle = new LoginThrottle();
+    private readonly ConcurrentDictionary<long, ClientSession> _sessions = new();
+    private readonly Lock _state = new();
+    private readonly LoginThrottle _throttle = new();
     private long _sessionSeq;
 
     public ChatServer(ServerConfig config, Database db, ServerIdentity identity, ILogger<ChatServer> log)
@@ -54,7 +54,7 @@ public sealed partial class ChatServer : BackgroundService
             while (!stoppingToken.IsCancellationRequested)
             {
                 TcpClient client = await listener.AcceptTcpClientAsync(stoppingToken);
-                HandleClientAsync(client, stoppingToken);
+                _ = HandleClientAsync(client, stoppingToken);
             }
         }
         catch (OperationCanceledException)
@@ -73,11 +73,10 @@ public sealed partial class ChatServer : BackgroundService
 
     private async Task HandleClientAsync(TcpClient tcp, CancellationToken stop)
     {
-        bool flag;
-        IPAddress ipaddr = (tcp.Client.RemoteEndPoint as IPEndPoint)?.Address ?? IPAddress.None;
-        if (ipaddr.IsIPv4MappedToIPv6)
+        IPAddress remote = (tcp.Client.RemoteEndPoint as IPEndPoint)?.Address ?? IPAddress.None;
+        if (remote.IsIPv4MappedToIPv6)
         {
-            ipaddr = ipaddr.MapToIPv4();
+            remote = remote.MapToIPv4();
         }
         ClientSession session = null;
         using (tcp)
@@ -88,7 +87,7 @@ public sealed partial class ChatServer : BackgroundService
                 await using SslStream ssl = new SslStream(tcp.GetStream(), false);
                 using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(stop))
                 {
-                    cts.CancelAfter(TimeSpan.FromSeconds(10.0));
+                    cts.CancelAfter(TimeSpan.FromSeconds(10));
                     await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
                     {
                         ServerCertificate = identity.Certificate,
@@ -97,37 +96,36 @@ public sealed partial class ChatServer : BackgroundService
                     }, cts.Token);
                 }
                 FrameConnection conn = new FrameConnection(ssl, 262144);
-                (UserRecord User, String Token)? tuple = await AuthenticateAsync(conn, ipaddr, stop);
-                if (tuple.HasValue)
+                (UserRecord User, string Token)? auth = await AuthenticateAsync(conn, remote, stop);
+                if (auth.HasValue)
                 {
-                    var (user, token) = tuple.Value;
-                    ClientSession session2 = new ClientSession(Interlocked.Increment(ref _sessionSeq), user.Id, token, conn, ipaddr, stop);
-                    session = session2;
+                    var (user, token) = auth.Value;
+                    session = new ClientSession(Interlocked.Increment(ref _sessionSeq), user.Id, token, conn, remote, stop);
                     using (_state.EnterScope())
                     {
-                        flag = !_sessions.Values.Any((ClientSession s) => s.UserId == user.Id);
-                        _sessions[session2.Id] = session2;
+                        bool firstSession = !_sessions.Values.Any(s => s.UserId == user.Id);
+                        _sessions[session.Id] = session;
                         UserDto self = new UserDto(user.Id, user.Username, user.DisplayName, true);
-                        session2.Enqueue(FrameConnection.Encode("auth.ok", new AuthOk(config.Name, config.ServerId, config.RetentionDays, self, token, BuildUserList(), db.GetMessagesFor(user.Id, DateTimeOffset.UtcNow - Retention, HistoryLimit), db.GetTasks())));
-                        if (flag)
+                        session.Enqueue(FrameConnection.Encode("auth.ok", new AuthOk(config.Name, config.ServerId, config.RetentionDays, self, token, BuildUserList(), db.GetMessagesFor(user.Id, DateTimeOffset.UtcNow - Retention, HistoryLimit), db.GetTasks())));
+                        if (firstSession)
                         {
                             BroadcastUsersLocked();
                         }
                     }
-                    log.LogInformation("{User} connecté depuis {Ip}.", user.Username, ipaddr);
-                    Task writer = session2.RunWriterAsync();
-                    await ReadLoopAsync(session2);
-                    session2.Abort();
+                    log.LogInformation("{User} connecté depuis {Ip}.", user.Username, remote);
+                    Task writer = session.RunWriterAsync();
+                    await ReadLoopAsync(session);
+                    session.Abort();
                     await writer;
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is AuthenticationException || ex is InvalidDataException || ex is System.Text.Json.JsonException || ex is OperationCanceledException || ex is SocketException || ex is ObjectDisposedException || ex is ChannelClosedException)
             {
-                log.LogDebug("Connexion {Ip} terminée : {Msg}", ipaddr, ex.Message);
+                log.LogDebug("Connexion {Ip} terminée : {Msg}", remote, ex.Message);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                log.LogError(ex2, "Erreur avec le client {Ip}.", ipaddr);
+                log.LogError(ex, "Erreur avec le client {Ip}.", remote);
             }
             finally
             {
@@ -137,21 +135,21 @@ public sealed partial class ChatServer : BackgroundService
                     using (_state.EnterScope())
                     {
                         _sessions.TryRemove(session.Id, out _);
-                        if (!_sessions.Values.Any((ClientSession s) => s.UserId == session.UserId))
+                        if (!_sessions.Values.Any(s => s.UserId == session.UserId))
                         {
                             BroadcastUsersLocked();
                         }
                     }
-                    log.LogInformation("Utilisateur #{Id} déconnecté ({Ip}).", session.UserId, ipaddr);
+                    log.LogInformation("Utilisateur #{Id} déconnecté ({Ip}).", session.UserId, remote);
                 }
             }
         }
     }
 
-    private async Task<(UserRecord User, String Token)?> AuthenticateAsync(FrameConnection conn, IPAddress remote, CancellationToken stop)
+    private async Task<(UserRecord User, string Token)?> AuthenticateAsync(FrameConnection conn, IPAddress remote, CancellationToken stop)
     {
         using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(stop);
-        cts.CancelAfter(TimeSpan.FromSeconds(30.0));
+        cts.CancelAfter(TimeSpan.FromSeconds(30));
         Envelope env = await conn.ReceiveAsync(cts.Token);
         if (env == null)
         {
@@ -164,12 +162,12 @@ public sealed partial class ChatServer : BackgroundService
         string type = env.Type;
         if (type != "auth.login")
         {
-            if (!(type == "auth.register"))
+            if (type != "auth.register")
             {
                 return await Reject("");
             }
             RegisterRequest req = env.Read<RegisterRequest>();
-            if (req.ProtocolVersion != 1)
+            if (req.ProtocolVersion != ProtocolInfo.Version)
             {
                 return await Reject("");
             }
@@ -187,8 +185,7 @@ public sealed partial class ChatServer : BackgroundService
             {
                 return await Reject("");
             }
-            int num = displayName.Length;
-            if (num >= 1 && num <= 40)
+            if (displayName.Length is >= 1 and <= 40)
             {
                 if ((req.Password ?? "").Length < 8)
                 {
@@ -217,44 +214,34 @@ public sealed partial class ChatServer : BackgroundService
         }
         else
         {
-            LoginRequest req2 = env.Read<LoginRequest>();
-            if (req2.ProtocolVersion != 1)
+            LoginRequest login = env.Read<LoginRequest>();
+            if (login.ProtocolVersion != ProtocolInfo.Version)
             {
                 return await Reject("");
             }
-            if (!string.IsNullOrEmpty(req2.Token))
+            if (!string.IsNullOrEmpty(login.Token))
             {
-                long? sessionUser = db.ValidateSession(req2.Token, SessionLifetime);
-                UserRecord user2;
-                if (sessionUser.HasValue)
-                {
-                    long userId = sessionUser.GetValueOrDefault();
-                    user2 = db.GetUser(userId);
-                }
-                else
-                {
-                    user2 = null;
-                }
-                UserRecord user3 = user2;
-                if (user3 == null || user3.Disabled)
+                long? sessionUser = db.ValidateSession(login.Token, SessionLifetime);
+                UserRecord tokenUser = sessionUser.HasValue ? db.GetUser(sessionUser.Value) : null;
+                if (tokenUser == null || tokenUser.Disabled)
                 {
                     return await Reject("", countsAsFailure: true);
                 }
                 _throttle.RegisterSuccess(remote);
-                return (user3, req2.Token);
+                return (tokenUser, login.Token);
             }
-            UserRecord user4 = (string.IsNullOrWhiteSpace(req2.Username) ? null : db.FindUser(req2.Username.Trim()));
-            bool hashOk = user4 != null && !user4.Disabled && !string.IsNullOrEmpty(req2.Password);
+            UserRecord user = string.IsNullOrWhiteSpace(login.Username) ? null : db.FindUser(login.Username.Trim());
+            bool hashOk = user != null && !user.Disabled && !string.IsNullOrEmpty(login.Password);
             if (hashOk)
             {
-                hashOk = await Task.Run(() => PasswordHasher.Verify(req2.Password, user4.Hash, user4.Salt, user4.Iterations), stop);
+                hashOk = await Task.Run(() => PasswordHasher.Verify(login.Password, user.Hash, user.Salt, user.Iterations), stop);
             }
             if (!hashOk)
             {
                 return await Reject("", countsAsFailure: true);
             }
             _throttle.RegisterSuccess(remote);
-            return (user4, db.CreateSession(user4.Id, SessionLifetime));
+            return (user, db.CreateSession(user.Id, SessionLifetime));
         }
         return await Reject("");
         async Task<(UserRecord, string)?> Reject(string reason, bool countsAsFailure = false)
@@ -337,18 +324,13 @@ public sealed partial class ChatServer : BackgroundService
         }
         if (text.Length > 8000)
         {
-            SendError(s, $"Message trop long (max {8000} caractères).");
+            SendError(s, "Message trop long (max 8000 caractères).");
             return;
         }
-        long? to = dto.To;
-        if (to.HasValue)
+        if (dto.To.HasValue && db.GetUser(dto.To.Value) == null)
         {
-            long valueOrDefault = to.GetValueOrDefault();
-            if (db.GetUser(valueOrDefault) == null)
-            {
-                SendError(s, "Destinataire inconnu.");
-                return;
-            }
+            SendError(s, "Destinataire inconnu.");
+            return;
         }
         using (_state.EnterScope())
         {
@@ -356,15 +338,9 @@ public sealed partial class ChatServer : BackgroundService
             byte[] frame = FrameConnection.Encode("chat.msg", msg);
             foreach (ClientSession other in _sessions.Values)
             {
-                to = dto.To;
-                if (to.HasValue && other.UserId != s.UserId)
+                if (dto.To.HasValue && other.UserId != s.UserId && other.UserId != dto.To.Value)
                 {
-                    long userId = other.UserId;
-                    to = dto.To;
-                    if (!(userId == to.GetValueOrDefault() & to.HasValue))
-                    {
-                        continue;
-                    }
+                    continue;
                 }
                 other.Enqueue(frame);
             }
@@ -374,46 +350,41 @@ public sealed partial class ChatServer : BackgroundService
     public int PurgeExpired()
     {
         DateTimeOffset cutoff = DateTimeOffset.UtcNow - Retention;
-        int num;
+        int purged;
         using (_state.EnterScope())
         {
-            num = db.PurgeMessages(cutoff);
-            if (num > 0)
+            purged = db.PurgeMessages(cutoff);
+            if (purged > 0)
             {
                 BroadcastLocked("chat.purge", new ChatPurgeDto(cutoff));
             }
         }
-        int num2 = db.PurgeExpiredSessions();
-        if (num > 0 || num2 > 0)
+        int expiredSessions = db.PurgeExpiredSessions();
+        if (purged > 0 || expiredSessions > 0)
         {
-            log.LogInformation("Purge : {Count} message(s) de plus de {Days} jours supprimé(s), {S} session(s) expirée(s).", num, config.RetentionDays, num2);
+            log.LogInformation("Purge : {Count} message(s) de plus de {Days} jours supprimé(s), {S} session(s) expirée(s).", purged, config.RetentionDays, expiredSessions);
         }
-        return num;
+        return purged;
     }
 
     private bool ValidateTaskFields(ClientSession s, ref string title, ref string notes, long? assignee)
     {
         title = (title ?? "").Trim();
         notes = (notes ?? "").Trim();
-        int length = title.Length;
-        if (length > 200 || length == 0)
+        if (title.Length is 0 or > 200)
         {
-            SendError(s, $"Le titre doit faire entre 1 et {200} caractères.");
+            SendError(s, "Le titre doit faire entre 1 et 200 caractères.");
             return false;
         }
         if (notes.Length > 4000)
         {
-            SendError(s, $"Notes trop longues (max {4000} caractères).");
+            SendError(s, "Notes trop longues (max 4000 caractères).");
             return false;
         }
-        if (assignee.HasValue)
+        if (assignee.HasValue && db.GetUser(assignee.Value) == null)
         {
-            long valueOrDefault = assignee.GetValueOrDefault();
-            if (db.GetUser(valueOrDefault) == null)
-            {
-                SendError(s, "Personne assignée inconnue.");
-                return false;
-            }
+            SendError(s, "Personne assignée inconnue.");
+            return false;
         }
         return true;
     }
@@ -426,7 +397,7 @@ public sealed partial class ChatServer : BackgroundService
         {
             return;
         }
-        string status = (TaskStatuses.IsValid(dto.Status) ? dto.Status : "todo");
+        string status = TaskStatuses.IsValid(dto.Status) ? dto.Status : "todo";
         using (_state.EnterScope())
         {
             TaskDto task = db.CreateTask(title, notes, status, dto.AssigneeId, dto.Due, s.UserId);
@@ -490,7 +461,7 @@ public sealed partial class ChatServer : BackgroundService
 
     private List<UserDto> BuildUserList()
     {
-        HashSet<long> online = _sessions.Values.Select((ClientSession s) => s.UserId).ToHashSet();
+        HashSet<long> online = _sessions.Values.Select(s => s.UserId).ToHashSet();
         return (from u in db.ListUsers()
                 where !u.Disabled
                 select new UserDto(u.Id, u.Username, u.DisplayName, online.Contains(u.Id))).ToList();
@@ -509,24 +480,24 @@ public sealed partial class ChatServer : BackgroundService
 
     public bool IsOnline(long userId)
     {
-        return _sessions.Values.Any((ClientSession s) => s.UserId == userId);
+        return _sessions.Values.Any(s => s.UserId == userId);
     }
 
     public List<(string User, string RemoteIps)> OnlineSnapshot()
     {
-        Dictionary<long, UserRecord> users = db.ListUsers().ToDictionary((UserRecord u) => u.Id);
-        return _sessions.Values.GroupBy((ClientSession s) => s.UserId)
-            .Select((IGrouping<long, ClientSession> g) => (users.TryGetValue(g.Key, out UserRecord saved) ? (saved.DisplayName + " (" + saved.Username + ")") : ($"#{g.Key}"), string.Join(", ", (from s in g
+        Dictionary<long, UserRecord> users = db.ListUsers().ToDictionary(u => u.Id);
+        return _sessions.Values.GroupBy(s => s.UserId)
+            .Select(g => (users.TryGetValue(g.Key, out UserRecord saved) ? (saved.DisplayName + " (" + saved.Username + ")") : ($"#{g.Key}"), string.Join(", ", (from s in g
                         select s.Remote.ToString()).Distinct())))
-            .OrderBy(((string, string) x) => x.Item1, StringComparer.CurrentCultureIgnoreCase)
+            .OrderBy(x => x.Item1, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
     }
 
     public void DisconnectUser(long userId)
     {
-        foreach (ClientSession item in _sessions.Values.Where((ClientSession s) => s.UserId == userId))
+        foreach (ClientSession session in _sessions.Values.Where(s => s.UserId == userId))
         {
-            item.Abort();
+            session.Abort();
         }
     }
 
@@ -551,9 +522,9 @@ public sealed partial class ChatServer : BackgroundService
     private void BroadcastLocked(string type, object data)
     {
         byte[] frame = FrameConnection.Encode(type, data);
-        foreach (ClientSession value in _sessions.Values)
+        foreach (ClientSession session in _sessions.Values)
         {
-            value.Enqueue(frame);
+            session.Enqueue(frame);
         }
     }
 
