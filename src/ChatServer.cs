@@ -487,9 +487,9 @@ public sealed partial class ChatServer : BackgroundService
     {
         Dictionary<long, UserRecord> users = db.ListUsers().ToDictionary(u => u.Id);
         return _sessions.Values.GroupBy(s => s.UserId)
-            .Select(g => (users.TryGetValue(g.Key, out UserRecord saved) ? (saved.DisplayName + " (" + saved.Username + ")") : ($"#{g.Key}"), string.Join(", ", (from s in g
+            .Select(g => (User: users.TryGetValue(g.Key, out UserRecord saved) ? saved.DisplayName + " (" + saved.Username + ")" : $"#{g.Key}", RemoteIps: string.Join(", ", (from s in g
                         select s.Remote.ToString()).Distinct())))
-            .OrderBy(x => x.Item1, StringComparer.CurrentCultureIgnoreCase)
+            .OrderBy(x => x.User, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
     }
 
